@@ -96,10 +96,10 @@ public static class Host
         switch (words.FirstOrDefault())
         {
             case "terminal":
-                var verb = Terminal.terminalNodes.allKeywords.FirstOrDefault(k => k.isVerb && k.word == words[1]);
+                var verb = Terminal.terminalNodes.allKeywords.FirstOrDefault(k => k.isVerb && k.word == words.ElementAtOrDefault(1));
                 var noun = string.Join("-", words.Skip(2));
                 Console.WriteLine(verb?.compatibleNouns.FirstOrDefault(n => n.noun.word == noun)?.result.displayText
-                                  ?? $"Unknown word: {line[9..]}");
+                                  ?? $"Unknown word: {string.Join(" ", words.Skip(1))}");
                 break;
             case "give":
                 int slot = Array.IndexOf(Player.ItemSlots, null);
@@ -134,12 +134,11 @@ public static class Host
                 break;
             case "inv":
                 foreach (var (name, item) in Player.ItemSlots.Select((item, i) => (i.ToString(), item)).Append(("belt", Player.ItemOnlySlot)))
-                    Console.WriteLine($"{name}: " + item switch
+                    Console.WriteLine($"{name}: " + (item == null ? "-" : $"{item.itemProperties.itemName}, value {item.scrapValue}") + item switch
                     {
-                        null => "-",
-                        AmmoBoxItem box => $"{box.itemProperties.itemName}, Shells {box.Shells}/{box.Capacity}",
-                        ShotgunItem gun => $"{gun.itemProperties.itemName}, {gun.shellsLoaded} loaded",
-                        _ => $"{item.itemProperties.itemName}, value {item.scrapValue}",
+                        AmmoBoxItem box => $", Shells {box.Shells}/{box.Capacity}",
+                        ShotgunItem gun => $", {gun.shellsLoaded} loaded",
+                        _ => "",
                     });
                 break;
             case "scan":
