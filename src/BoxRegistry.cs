@@ -60,13 +60,13 @@ internal static class BoxRegistry
 
         // The scan node sits on its own layer, with a trigger collider, so it does not affect
         // physics.
-        var inner = new GameObject("ScanNode") { layer = ScanNodeLayer };
-        inner.transform.SetParent(Prefab.transform, false);
-        inner.transform.localPosition = new Vector3(0, size.y / 2f, 0);
-        var innerCol = inner.AddComponent<BoxCollider>();
-        innerCol.isTrigger = true;
-        innerCol.size = Vector3.one * 0.4f;
-        var node = inner.AddComponent<ScanNodeProperties>();
+        var scanObject = new GameObject("ScanNode") { layer = ScanNodeLayer };
+        scanObject.transform.SetParent(Prefab.transform, false);
+        scanObject.transform.localPosition = new Vector3(0, size.y / 2f, 0);
+        var scanCollider = scanObject.AddComponent<BoxCollider>();
+        scanCollider.isTrigger = true;
+        scanCollider.size = Vector3.one * 0.4f;
+        var node = scanObject.AddComponent<ScanNodeProperties>();
         node.maxRange = 13;
         node.minRange = 1;
         node.requiresLineOfSight = true;
@@ -215,8 +215,8 @@ internal static class BoxRegistry
         if (nm != null)
         {
             list.AddRange(nm.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab));
-            foreach (var overlay in nm.NetworkConfig.Prefabs.NetworkPrefabsLists)
-                if (overlay != null) list.AddRange(overlay.PrefabList.Select(p => p.Prefab));
+            foreach (var prefabList in nm.NetworkConfig.Prefabs.NetworkPrefabsLists)
+                if (prefabList != null) list.AddRange(prefabList.PrefabList.Select(p => p.Prefab));
         }
         list.AddRange(Resources.FindObjectsOfTypeAll<GunAmmo>().Select(a => a.gameObject));
         list.AddRange(Resources.FindObjectsOfTypeAll<ShotgunItem>().Select(g => g.gameObject));
@@ -304,16 +304,16 @@ internal static class BoxRegistry
                 // Null slots and the placeholder cube both get the fixed dark green.
                 bool placeholder = src == null || r.name == "Placeholder";
                 bool metal = !placeholder && src.name.Contains("Metal");
-                var lit_ = new Material(lit)
+                var litMaterial = new Material(lit)
                 {
                     name = (placeholder ? "AmmoBoxPlaceholder" : src.name) + " (Lit)",
                 };
-                lit_.SetColor("_BaseColor",
+                litMaterial.SetColor("_BaseColor",
                     placeholder ? new Color(0.13f, 0.15f, 0.07f)
                                 : (src.HasProperty("_Color") ? src.color : Color.grey));
-                lit_.SetFloat("_Smoothness", metal ? 0.5f : 0.3f);
-                if (metal) lit_.SetFloat("_Metallic", 0.8f);
-                mats[i] = lit_;
+                litMaterial.SetFloat("_Smoothness", metal ? 0.5f : 0.3f);
+                if (metal) litMaterial.SetFloat("_Metallic", 0.8f);
+                mats[i] = litMaterial;
             }
             // Writes to shared materials, so the change applies to the prefab and every box
             // spawned from it. That is why it runs only once.
