@@ -252,23 +252,22 @@ internal static class BoxRegistry
         RegisterShellShop(sor.allItemsList.itemsList.Where(i => i != null).Select(i => i.spawnPrefab), "StartOfRound.Awake");
         UseLitMaterials();
 
-        Item item = ShellItem;
-        if (item == null)
+        if (ShellItem == null)
         {
             Plugin.Log.LogWarning("No vanilla shotgun shell found to borrow sounds and animations from.");
             return;
         }
 
-        BoxItem.grabAnim = item.grabAnim;
-        BoxItem.grabAnimationTime = item.grabAnimationTime;
-        BoxItem.grabSFX = item.grabSFX;
-        BoxItem.dropSFX = item.dropSFX;
-        BoxItem.pocketSFX = item.pocketSFX;
+        BoxItem.grabAnim = ShellItem.grabAnim;
+        BoxItem.grabAnimationTime = ShellItem.grabAnimationTime;
+        BoxItem.grabSFX = ShellItem.grabSFX;
+        BoxItem.dropSFX = ShellItem.dropSFX;
+        BoxItem.pocketSFX = ShellItem.pocketSFX;
         // Keeps an icon already set, and only fills it in when none exists.
-        BoxItem.itemIcon ??= item.itemIcon;
+        BoxItem.itemIcon ??= ShellItem.itemIcon;
 
         // The box's sounds use the shell's mixer group
-        AudioSource shellAudio = item.spawnPrefab.GetComponentInChildren<AudioSource>();
+        AudioSource shellAudio = ShellItem.spawnPrefab.GetComponentInChildren<AudioSource>();
         if (shellAudio != null)
             Prefab.GetComponent<AudioSource>().outputAudioMixerGroup = shellAudio.outputAudioMixerGroup;
     }
